@@ -1,0 +1,142 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using Ionic.Zip;
+using Microsoft.Win32;
+using SC.Client.Tools.CollectLog;
+using Xunit;
+
+namespace CollectLog.Tests
+{
+    /// <summary>
+    /// Sets up, for the whole run, Mono's file registry and file event log in a temp folder and
+    /// the communicator's and one product's files under CommonApplicationData (/usr/share).
+    /// </summary>
+    public class CollectEnvironment : IDisposable
+    {
+        public const string EventMessage = "collect, \"test\"\nentry";
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "collectlog-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly string ProgramData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+
+        public CollectEnvironment()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(this.Root, "registry"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(this.Root, "eventlog"));
+            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+
+            EventLog.CreateEventSource("CollectLogTests", "Application");
+            EventLog.CreateEventSource("CollectLogTestsSystem", "System");
+            EventLog.WriteEntry("CollectLogTests", EventMessage);
+
+            string flags = Environment.Is64BitOperatingSystem ? @"SOFTWARE\Wow6432Node\Draberia' Managed Client" : @"SOFTWARE\Draberia' Managed Client";
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(flags))
+            {
+                key.SetValue("MBAM", 1);
+                key.SetValue("CbRansomware", 0);
+            }
+
+            this.WriteFile(@"sccomm\settings.xml");
+            this.WriteFile(@"sccomm\logs\comm.txt");
+            this.WriteFile(@"sccomm\logs\trace.log");
+            this.WriteFile(@"Draberia\Draberia' Anti-Malware\Logs\scan.xml");
+        }
+
+        public void WriteFile(string relativePath)
+        {
+            string path = Path.Combine(this.ProgramData, relativePath.Replace('\\', Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, relativePath);
+        }
+
+        public string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(this.Root, Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Path.Combine(this.ProgramData, "sccomm"), true);
+            Directory.Delete(Path.Combine(this.ProgramData, "Draberia"), true);
+            Directory.Delete(this.Root, true);
+        }
+    }
+
+    public class CollectLogTests : IClassFixture<CollectEnvironment>
+    {
+        const string ArchiveName = "PELMEZA_Client_Diagnosis_Info_test.zip";
+
+        readonly CollectEnvironment environment;
+
+        public CollectLogTests(CollectEnvironment environment)
+        {
+            this.environment = environment;
+        }
+
+        int RunCollectLog(string arguments, out string output)
+        {
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", typeof(FrmProgress).Assembly.Location, arguments))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            // A run that fails leaves its temp folder behind; it is kept under the test's root.
+            start.EnvironmentVariables["TMPDIR"] = this.environment.Root;
+            using (Process process = Process.Start(start))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        static ZipFile OpenArchive(string folder)
+        {
+            return ZipFile.Read(Directory.GetFiles(folder, "PELMEZA_Client_Diagnosis_Info_*.zip").Single());
+        }
+
+        static string ReadEntry(ZipFile zip, string name)
+        {
+            using (var stream = new MemoryStream())
+            {
+                zip[name].Extract(stream);
+                return Encoding.UTF8.GetString(stream.ToArray());
+            }
+        }
+
+        [Fact]
+        public void SilentCollectionWritesTheArchive()
+        {
+            string folder = this.environment.NewFolder();
+            string output;
+
+            Assert.Equal(0, this.RunCollectLog(string.Format("\"{0}\"", folder), out output));
+
+            string name = Path.GetFileName(Directory.GetFiles(folder).Single());
+            Assert.Matches(@"^PELMEZA_Client_Diagnosis_Info_\d{4}_\d{2}_\d{2}_\d{6}\.zip$", name);
+            using (ZipFile zip = OpenArchive(folder))
+            {
+                Assert.Contains("\"collect  \"\"test\"\"|entry\"", ReadEntry(zip, "Events/Application.csv"));
+                Assert.StartsWith("TimeGenerated, Type, EventId, Machine, Source, Message", ReadEntry(zip, "Events/System.csv"));
+                Assert.Equal(@"sccomm\settings.xml", ReadEntry(zip, "sccomm/settings.xml"));
+                Assert.Equal(@"sccomm\logs\comm.txt", ReadEntry(zip, "sccomm/logs/comm.txt"));
+                Assert.Null(zip["sccomm/logs/trace.log"]);
+                Assert.NotNull(zip["MBAM/Logs/scan.xml"]);
+                Assert.DoesNotContain(zip.EntryFileNames, e => e.StartsWith("CbRansomware") || e.StartsWith("MBAE"));
+                Assert.Contains("Beginning client log processing", ReadEntry(zip, "CollectLog.log"));
+            }
+        }
+
+        [Fact]
+        public void SilentCollectionIntoMissingFolderFails()
+        {
+            string output;
+
+            Assert.Equal(1, this.RunCollectLog(string.Format("\"{0}\"", Path.Combine(this.environment.Root, "missing")), out output));
+            Assert.StartsWith("Error in collecting client logs", output);
+        }
+    }
+}
