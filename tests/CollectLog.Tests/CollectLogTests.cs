@@ -138,5 +138,92 @@ namespace CollectLog.Tests
             Assert.Equal(1, this.RunCollectLog(string.Format("\"{0}\"", Path.Combine(this.environment.Root, "missing")), out output));
             Assert.StartsWith("Error in collecting client logs", output);
         }
+
+        [Fact]
+        public void CollectDumpAddsDumpsOfRunningProductProcesses()
+        {
+            string folder = this.environment.NewFolder();
+            string sccomm = Path.Combine(folder, "sccomm");
+            File.Copy("/bin/sleep", sccomm);
+            string output;
+
+            using (Process process = Process.Start(sccomm, "60"))
+            {
+                try
+                {
+                    Assert.Equal(0, this.RunCollectLog(string.Format("\"{0}\" collectDump", folder), out output));
+                }
+                finally
+                {
+                    process.Kill();
+                }
+            }
+
+            using (ZipFile zip = OpenArchive(folder))
+            {
+                Assert.StartsWith("MDMP", ReadEntry(zip, "sccomm/minidumps/sccomm.sccomm.dmp"));
+            }
+        }
+
+        [Fact]
+        public void ProgressDialogClosesWithOkAfterWritingTheArchive()
+        {
+            string folder = this.environment.NewFolder();
+
+            using (var form = new FrmProgress(folder, false, ArchiveName))
+            {
+                Assert.Equal(DialogResult.OK, form.ShowDialog());
+            }
+
+            Assert.True(File.Exists(Path.Combine(folder, ArchiveName)));
+        }
+
+        [Fact]
+        public void CancelStopsTheWorkerAndLeavesNoArchive()
+        {
+            string folder = this.environment.NewFolder();
+            string[] tempFolders = Directory.GetDirectories(Path.GetTempPath(), "ccltmp*");
+            for (int i = 0; i < 1000; i++)
+            {
+                this.environment.WriteFile(string.Format(@"sccomm\logs\cancel{0}.txt", i));
+            }
+
+            try
+            {
+                using (var form = new FrmProgress(folder, false, ArchiveName))
+                using (var timer = new Timer { Interval = 50 })
+                {
+                    // Cancels once the worker is copying the communicator's logs.
+                    timer.Tick += (sender, e) =>
+                    {
+                        if (form.Controls["lblInfo"].Text.StartsWith("Copying file"))
+                        {
+                            timer.Stop();
+                            ((Button)form.Controls["btnCancel"]).PerformClick();
+                        }
+                    };
+                    timer.Start();
+
+                    Assert.Equal(DialogResult.Cancel, form.ShowDialog());
+                }
+
+                // The aborted worker deletes its temp folder on its own thread.
+                var waited = Stopwatch.StartNew();
+                while (Directory.GetDirectories(Path.GetTempPath(), "ccltmp*").Except(tempFolders).Any() && waited.Elapsed.TotalSeconds < 10)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+
+                Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "ccltmp*").Except(tempFolders));
+                Assert.Empty(Directory.GetFiles(folder));
+            }
+            finally
+            {
+                foreach (string file in Directory.GetFiles(Path.Combine(this.environment.ProgramData, "sccomm", "logs"), "cancel*.txt"))
+                {
+                    File.Delete(file);
+                }
+            }
+        }
     }
 }
