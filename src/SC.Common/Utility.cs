@@ -60,7 +60,7 @@ namespace SC.Common
         /// </summary>
         public static void CreateMiniDump(Process process, string path)
         {
-            using (FileStream file = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Write))
+            using (FileStream file = new FileStream(path, FileMode.Create))
             {
                 if (!MiniDumpWriteDump(process.Handle, process.Id, file.SafeFileHandle.DangerousGetHandle(), MiniDumpNormal,
                     IntPtr.Zero, IntPtr.Zero, IntPtr.Zero))
