@@ -208,13 +208,14 @@ namespace CollectLog.Tests
                 }
 
                 // The aborted worker deletes its temp folder on its own thread.
+                Func<string[]> newTempFolders = () => Directory.GetDirectories(Path.GetTempPath(), "ccltmp*").Except(tempFolders).ToArray();
                 var waited = Stopwatch.StartNew();
-                while (Directory.GetDirectories(Path.GetTempPath(), "ccltmp*").Except(tempFolders).Any() && waited.Elapsed.TotalSeconds < 10)
+                while (newTempFolders().Any() && waited.Elapsed.TotalSeconds < 10)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
 
-                Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "ccltmp*").Except(tempFolders));
+                Assert.Empty(newTempFolders());
                 Assert.Empty(Directory.GetFiles(folder));
             }
             finally
