@@ -19,7 +19,7 @@ namespace SC.Client.Tools.CollectLog
     /// <summary>
     /// Modal progress dialog. A worker thread gathers event logs, product files and optional dumps
     /// into a temp folder, zips them into the chosen folder and closes with OK. If the user
-    /// declines the folder or cancels, it closes with Cancel.
+    /// declines the folder or cancels, or the collection fails, it closes with Cancel.
     /// </summary>
     public class FrmProgress : Form
     {
@@ -42,6 +42,7 @@ namespace SC.Client.Tools.CollectLog
 
         private delegate void SetTitleCallback(string value);
         private delegate void SetValueCallback(Double value);
+        private delegate void SetResultCallback(DialogResult value);
 
         private Thread thread;
         #region Designer Settings
@@ -106,7 +107,7 @@ namespace SC.Client.Tools.CollectLog
         {
             // Puts the window above all non-topmost windows without moving or resizing it. The
             // zero position and size are ignored because of the flags.
-            IntPtr hWnd = FindWindow(this.Name, null);
+            IntPtr hWnd = this.Handle;
             SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, SWP_SHOWWINDOW | SWP_NOSIZE | SWP_NOMOVE);
 
             // If the user declines, or the folder cannot be created, the dialog closes with Cancel
@@ -334,7 +335,7 @@ namespace SC.Client.Tools.CollectLog
                             Process proc = processes[i];
                             try
                             {
-                                Utility.CreateMiniDump(proc, Path.Combine(destinationDirectory, string.Format("{0}.{1}.dmp", productProcessName, processName)));
+                                Utility.CreateMiniDump(proc, Path.Combine(destinationDirectory, string.Format("{0}.{1}.{2}.dmp", productProcessName, processName, proc.Id)));
                             }
                             catch (ThreadAbortException)
                             {
@@ -345,7 +346,7 @@ namespace SC.Client.Tools.CollectLog
                                 this.Log(string.Format("An error occurred while getting a mini dump for {0}. {1}", proc.ProcessName, ex), true);
                             }
 
-                            complete += (i +1 / miniDumpPercent) * processPercent;
+                            complete += ((i + 1) / miniDumpPercent) * processPercent;
                             this.UpdateProcess(complete);
                         }
 
@@ -578,7 +579,7 @@ namespace SC.Client.Tools.CollectLog
                     returnValues.Add(new TupleNET35<string, FileInfo[]>(Path.Combine(productTempDirectory, "config"),
                         this.GetFilesToCopy(Path.Combine(sourceDirectory, "config"), "*.json")));
                     returnValues.Add(new TupleNET35<string, FileInfo[]>(Path.Combine(productTempDirectory, "logs"),
-                        this.GetFilesToCopy(Path.Combine(sourceDirectory, "config"), "*.json")));
+                        this.GetFilesToCopy(Path.Combine(sourceDirectory, "logs"), "*.*")));
                     returnValues.Add(new TupleNET35<string, FileInfo[]>(Path.Combine(productTempDirectory, "ServiceConfiguration"), 
                         this.GetFilesToCopy(GetProductInstallLocation("Draberia Anti-Ransomware", "InstallPath"),"*.json")));
                     break;
@@ -682,7 +683,7 @@ namespace SC.Client.Tools.CollectLog
                 // The temp folder is deleted only after the archive has been moved to the user's
                 // folder.
                 tempDirectory.Delete(true);
-                this.DialogResult = DialogResult.OK;
+                this.SetResult(DialogResult.OK);
             }
             catch (ThreadAbortException)
             {
@@ -693,6 +694,23 @@ namespace SC.Client.Tools.CollectLog
                         tempDirectory.Delete(true);
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                // A failed step, such as an archive that cannot be saved or moved, removes the temp
+                // folder too. In silent mode the caller reports the error; the dialog shows it and
+                // closes with Cancel.
+                if (tempDirectory.Exists)
+                {
+                    tempDirectory.Delete(true);
+                }
+                if (!this.progressBar.InvokeRequired)
+                {
+                    throw;
+                }
+                this.Invoke(new MethodInvoker(() => MessageBox.Show(this, string.Format("Error in collecting client logs: {0}", ex.Message),
+                    managedClientRegistryKey, MessageBoxButtons.OK, MessageBoxIcon.Error)));
+                this.SetResult(DialogResult.Cancel);
             }
         }
         /// <summary>
@@ -711,6 +729,21 @@ namespace SC.Client.Tools.CollectLog
             else
             {
                 this.lblInfo.Text = infoMessage;
+            }
+        }
+        /// <summary>
+        /// Closes the dialog with the result, on the form's thread
+        /// </summary>
+        public void SetResult(DialogResult result)
+        {
+            if (this.progressBar.InvokeRequired)
+            {
+                SetResultCallback src = new SetResultCallback(this.SetResult);
+                this.Invoke(src, new object[] { result });
+            }
+            else
+            {
+                this.DialogResult = result;
             }
         }
         /// <summary>

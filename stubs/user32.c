@@ -1,17 +1,10 @@
 /* Stand-in for the Windows user32.dll, for running CollectLog under Mono off Windows.
- * Only the functions the program calls; there is no Win32 window manager here, so no window
- * is ever found and window positioning is accepted without effect. Built as libuser32.so. */
+ * Only the functions the program calls; there is no Win32 window manager here, so there is no
+ * foreground window and window positioning is accepted without effect. Built as libuser32.so. */
 #include <stddef.h>
 
 void *GetForegroundWindow(void)
 {
-    return NULL;
-}
-
-void *FindWindow(const char *lpClassName, const char *lpWindowName)
-{
-    (void)lpClassName;
-    (void)lpWindowName;
     return NULL;
 }
 

@@ -36,13 +36,16 @@ namespace CollectLog.Tests
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(flags))
             {
                 key.SetValue("MBAM", 1);
-                key.SetValue("CbRansomware", 0);
+                key.SetValue("MBAE", 0);
+                key.SetValue("CbRansomware", 1);
             }
 
             this.WriteFile(@"sccomm\settings.xml");
             this.WriteFile(@"sccomm\logs\comm.txt");
             this.WriteFile(@"sccomm\logs\trace.log");
             this.WriteFile(@"Draberia\Draberia' Anti-Malware\Logs\scan.xml");
+            this.WriteFile(@"Draberia\MB3Service\config\settings.json");
+            this.WriteFile(@"Draberia\MB3Service\logs\service.log");
         }
 
         public void WriteFile(string relativePath)
@@ -83,7 +86,7 @@ namespace CollectLog.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
-            // A run that fails leaves its temp folder behind; it is kept under the test's root.
+            // Temp folders go under the test's root, where a test can check that none is left.
             start.EnvironmentVariables["TMPDIR"] = this.environment.Root;
             using (Process process = Process.Start(start))
             {
@@ -125,7 +128,9 @@ namespace CollectLog.Tests
                 Assert.Equal(@"sccomm\logs\comm.txt", ReadEntry(zip, "sccomm/logs/comm.txt"));
                 Assert.Null(zip["sccomm/logs/trace.log"]);
                 Assert.NotNull(zip["MBAM/Logs/scan.xml"]);
-                Assert.DoesNotContain(zip.EntryFileNames, e => e.StartsWith("CbRansomware") || e.StartsWith("MBAE"));
+                Assert.NotNull(zip["CbRansomware/logs/service.log"]);
+                Assert.Null(zip["CbRansomware/logs/settings.json"]);
+                Assert.DoesNotContain(zip.EntryFileNames, e => e.StartsWith("MBAE"));
                 Assert.Contains("Beginning client log processing", ReadEntry(zip, "CollectLog.log"));
             }
         }
@@ -137,6 +142,7 @@ namespace CollectLog.Tests
 
             Assert.Equal(1, this.RunCollectLog(string.Format("\"{0}\"", Path.Combine(this.environment.Root, "missing")), out output));
             Assert.StartsWith("Error in collecting client logs", output);
+            Assert.Empty(Directory.GetDirectories(this.environment.Root, "ccltmp*"));
         }
 
         [Fact]
@@ -146,9 +152,11 @@ namespace CollectLog.Tests
             string sccomm = Path.Combine(folder, "sccomm");
             File.Copy("/bin/sleep", sccomm);
             string output;
+            int id;
 
             using (Process process = Process.Start(sccomm, "60"))
             {
+                id = process.Id;
                 try
                 {
                     Assert.Equal(0, this.RunCollectLog(string.Format("\"{0}\" collectDump", folder), out output));
@@ -161,7 +169,7 @@ namespace CollectLog.Tests
 
             using (ZipFile zip = OpenArchive(folder))
             {
-                Assert.StartsWith("MDMP", ReadEntry(zip, "sccomm/minidumps/sccomm.sccomm.dmp"));
+                Assert.StartsWith("MDMP", ReadEntry(zip, string.Format("sccomm/minidumps/sccomm.sccomm.{0}.dmp", id)));
             }
         }
 
@@ -176,6 +184,35 @@ namespace CollectLog.Tests
             }
 
             Assert.True(File.Exists(Path.Combine(folder, ArchiveName)));
+        }
+
+        [Fact]
+        public void ProgressDialogShowsAFailedArchiveAndClosesWithCancel()
+        {
+            string folder = this.environment.NewFolder();
+            // A folder of the archive's name stops the move of the archive.
+            Directory.CreateDirectory(Path.Combine(folder, ArchiveName));
+            string shown = null;
+
+            using (var form = new FrmProgress(folder, false, ArchiveName))
+            using (var timer = new Timer { Interval = 50 })
+            {
+                // Closes the error box, the one other form that is open.
+                timer.Tick += (sender, e) =>
+                {
+                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
+                    if (box != null)
+                    {
+                        shown = box.Text;
+                        box.Close();
+                    }
+                };
+                timer.Start();
+
+                Assert.Equal(DialogResult.Cancel, form.ShowDialog());
+            }
+
+            Assert.Equal("Draberia' Managed Client", shown);
         }
 
         [Fact]
