@@ -107,8 +107,7 @@ namespace SC.Client.Tools.CollectLog
         {
             // Puts the window above all non-topmost windows without moving or resizing it. The
             // zero position and size are ignored because of the flags.
-            IntPtr hWnd = this.Handle;
-            SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, SWP_SHOWWINDOW | SWP_NOSIZE | SWP_NOMOVE);
+            SetWindowPos(this.Handle, HWND_TOPMOST, 0, 0, 0, 0, SWP_SHOWWINDOW | SWP_NOSIZE | SWP_NOMOVE);
 
             // If the user declines, or the folder cannot be created, the dialog closes with Cancel
             // before the worker starts. A Yes/No box can only return those two results.
