@@ -766,8 +766,8 @@ namespace SC.Client.Tools.CollectLog
 
             if (this.progressBar.InvokeRequired)
             {
-                SetValueCallback stc = new SetValueCallback(this.UpdateProcess);
-                this.Invoke(stc, new object[] { pos });
+                SetValueCallback svc = new SetValueCallback(this.UpdateProcess);
+                this.Invoke(svc, new object[] { pos });
             }
             else
             {
