@@ -53,7 +53,8 @@ namespace SC.Client.Tools.CollectLog
         #endregion
 
         /// <summary>
-        /// Used as the caption of the message boxes.
+        /// The client's registry key, which holds the install flags. Also the caption of the
+        /// message boxes.
         /// </summary>
         const string managedClientRegistryKey = "Draberia' Managed Client";
         /// <summary>
@@ -500,7 +501,7 @@ namespace SC.Client.Tools.CollectLog
             this.Log(string.Format("Chcecking if {0} is installed", product), false);
             bool isProductInstalled = false;
 
-            object value = this.GetRegistryValue("Draberia' Managed Client", product.ToString());
+            object value = this.GetRegistryValue(managedClientRegistryKey, product.ToString());
             if (value != null)
             {
                 // The value must be something Convert.ToBoolean accepts, such as 0, 1, "True" or
